@@ -61,7 +61,7 @@ internal sealed class FileTransferClient
             if (body != null) request.Content = new ByteArrayContent(body);
             using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel);
             if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0) continue;
-            await using var stream = await response.Content.ReadAsStreamAsync(cancel);
+            using var stream = await response.Content.ReadAsStreamAsync(cancel);
             using var data = new MemoryStream();
             var buffer = new byte[65536];
             int read;
@@ -129,6 +129,7 @@ internal sealed class FileTransferClient
         await Request("/" + item.Record.Id + "/send", "POST", Encoding.UTF8.GetBytes(Wire.Encode(new { deviceId = device.Id, metadata })), cancel);
     }
 
+    public Task Index(TransferItem item, CancellationToken ct) => Index(item, null, ct);
     public async Task Index(TransferItem item, string? source, CancellationToken cancel)
     {
         var path = source ?? Path.Combine(Path.GetTempPath(), "iclippy-index-" + Guid.NewGuid());
@@ -245,7 +246,7 @@ internal sealed class FileTransferClient
 
     public async Task<string> Upload(string path, IProgress<double> progress, CancellationToken cancel, Action<string>? prepared = null)
     {
-        await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
+        using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
         var size = input.Length;
         if (size < 1 || size > MaxSize) throw new InvalidOperationException("Choose a file between 1 byte and 100 MB.");
         var chunks = (int)((size + ChunkSize - 1) / ChunkSize);
@@ -336,13 +337,14 @@ internal sealed class FileTransferClient
         return journal.Id;
     }
 
-    public async Task Download(TransferItem item, string destination, IProgress<double> progress, CancellationToken cancel, bool tracking = false)
+    public async Task Download(TransferItem item, string destination, IProgress<double> progress, CancellationToken cancel, bool tracking = false, bool keepPartial = false, bool appIsForeground = false)
     {
+        tracking |= appIsForeground;
         if (tracking) await Report(item, "downloading");
         var temp = destination + ".iclippy-" + Guid.NewGuid() + ".tmp";
         try
         {
-            await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
             {
                 for (var index = 0; index < item.Record.Chunks; index++)
                 {
@@ -364,7 +366,7 @@ internal sealed class FileTransferClient
             if (tracking) await Report(item, "downloaded", 100);
         }
         catch { if (tracking) await Report(item, "failed"); throw; }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        finally { if (!keepPartial && File.Exists(temp)) File.Delete(temp); }
     }
 
     string DeviceName

@@ -136,7 +136,7 @@ sealed class FileCards(LibraryStore store) {
       if(card.Transfer is null)throw new IOException("Copy the source file again");
       var temp=Path.Combine(Path.GetTempPath(),"iClippy-files",Guid.NewGuid().ToString());Directory.CreateDirectory(temp);
       path=Path.Combine(temp,FileTransferClient.SafeName(card.Name));
-      await active.Download(card.Transfer,path,new(),ct,keepPartial:true);
+      await active.Download(card.Transfer,path,new Progress<double>(),ct,keepPartial:true);
     }
     ct.ThrowIfCancellationRequested();
     Clipboard.SetFileDropList([path]);Copied?.Invoke();
@@ -148,7 +148,7 @@ sealed class FileCards(LibraryStore store) {
       if(card.Transfer is null)throw new IOException("File not ready");
       var temp=Path.Combine(Path.GetTempPath(),"iClippy-preview",Guid.NewGuid().ToString());Directory.CreateDirectory(temp);
       path=Path.Combine(temp,FileTransferClient.SafeName(card.Name));
-      await active.Download(card.Transfer,path,new(),ct,keepPartial:true);
+      await active.Download(card.Transfer,path,new Progress<double>(),ct,keepPartial:true);
     }
     ct.ThrowIfCancellationRequested();
     ExpandedPreview.File(path,card.Name,card.Transfer?.RetentionSummary??"File preview",store);
@@ -160,7 +160,7 @@ sealed class FileCards(LibraryStore store) {
     if(dialog.ShowDialog()!=DialogResult.OK)return Task.CompletedTask;
     var path=dialog.FileName;
     return Run(card,async(active,ct)=>{
-      await active.Download(card.Transfer,path,new(),ct,keepPartial:true);
+      await active.Download(card.Transfer,path,new Progress<double>(),ct,keepPartial:true);
       await active.Report(card.Transfer,"saved",100);
       Edit(card.Id,c=>c with{Status="Received and saved to "+Path.GetFileName(path)});
     });

@@ -1,0 +1,3 @@
+namespace IClippy;
+
+internal enum CredentialReason { PrivateKey, ProviderKey, JsonWebToken, Assignment, HighEntropy }
