@@ -33,7 +33,7 @@ internal static class Shims
         }
     }
 
-    public static Span<T> AsSpan<T>(this T[] array, Index start) => array.AsSpan(start.GetOffset(array.Length));
+    public static Span<T> AsSpan<T>(this T[] array, Index start) => new(array, start.GetOffset(array.Length), array.Length - start.GetOffset(array.Length));
 
     extension(Math)
     {

@@ -19,6 +19,7 @@ internal sealed class FileTransferClient
     readonly string journalDirectory;
     readonly Dictionary<string, UploadJournal> journals = [];
     DateTime registeredAt = DateTime.MinValue;
+    static string Api => (Environment.GetEnvironmentVariable("ICLIPPY_SERVER")?.TrimEnd('/') ?? "https://transfers.example") + "/api/transfers";
 
     /// <summary>Create a transfer client for the account that is currently paired.</summary>
     /// <param name="store">Local account, pairing and device identity.</param>
@@ -53,7 +54,7 @@ internal sealed class FileTransferClient
         {
             cancel.ThrowIfCancellationRequested();
             Validate();
-            using var request = new HttpRequestMessage(new HttpMethod(method), "https://transfers.example/api/transfers" + path);
+            using var request = new HttpRequestMessage(new HttpMethod(method), Api + path);
             request.Headers.Add("X-iClippy-Features", "files-v2");
             request.Headers.Authorization = new AuthenticationHeaderValue(
                 "Bearer",
@@ -87,7 +88,7 @@ internal sealed class FileTransferClient
     public static async Task RevokeAll(string access)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        using var request = new HttpRequestMessage(HttpMethod.Delete, "https://transfers.example/api/transfers");
+        using var request = new HttpRequestMessage(HttpMethod.Delete, Api);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access);
         using var response = await http.SendAsync(request);
         if (!response.IsSuccessStatusCode)
