@@ -39,7 +39,7 @@ internal sealed class LibraryStore
     internal static string Server => Environment.GetEnvironmentVariable("ICLIPPY_SERVER")?.TrimEnd('/') ?? "https://clipboard-app.example";
     const long FreeQuota = 200L * 1024 * 1024, ProQuota = 5L * 1024 * 1024 * 1024;
     readonly string file;
-    string? access; DateTime accessExpires; bool syncing;
+    string? access; DateTime accessExpires; Task? syncing;
 
     public LibraryState State { get; private set; } = new();
     public event Action? Changed, SyncProgressChanged;
@@ -334,12 +334,15 @@ internal sealed class LibraryStore
     }
 
     /// <summary>Pushes the pending changes, keeps the refused ones as preserved conflicts, then pulls and merges what other devices sent.</summary>
-    public async Task Sync()
+    public Task Sync()
     {
-        if (State.Preferences.Paused) { Status = "Capture & sync paused"; SyncProgressChanged?.Invoke(); return; }
-        if (State.Pairing is not { } pairing || State.UserId is null) { Status = Idle; SyncProgressChanged?.Invoke(); return; }
-        if (syncing) return;
-        syncing = true;
+        if (State.Preferences.Paused) { Status = "Capture & sync paused"; SyncProgressChanged?.Invoke(); return Task.CompletedTask; }
+        if (State.Pairing is null || State.UserId is null) { Status = Idle; SyncProgressChanged?.Invoke(); return Task.CompletedTask; }
+        return syncing is { IsCompleted: false } ? syncing : syncing = Exchange(State.Pairing);
+    }
+
+    async Task Exchange(Pairing pairing)
+    {
         var state = State; int conflicts = 0, received = 0;
         void Progress(string text) { Status = text; SyncProgressChanged?.Invoke(); }
         try
@@ -380,6 +383,5 @@ internal sealed class LibraryStore
         {
             if (State == state) Commit(error is HttpRequestException ? "Offline · changes are kept on this PC and sync when you're back online." : error.Message);
         }
-        finally { syncing = false; }
     }
 }
