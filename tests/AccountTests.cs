@@ -89,7 +89,8 @@ public class AccountTests
         string code = Convert.ToBase64String(Encoding.UTF8.GetBytes(Wire.Encode(first.State.Pairing!)));
         second.Capture("only on the second", null);
         var kept = second.State.Clips.ToList();
-        await Assert.ThrowsAnyAsync<CryptographicException>(() => second.Connect(new Pairing(Wire.RandomKey())));
+        var refused = await Assert.ThrowsAnyAsync<CryptographicException>(() => second.Connect(new Pairing(Wire.RandomKey())));
+        Assert.Contains("Your library is preserved", refused.Message);
         Assert.Equal(kept, second.State.Clips);
         await second.Connect(Wire.Decode<Pairing>(Encoding.UTF8.GetString(Convert.FromBase64String(code))));
         Assert.Equal(["from the first device"], second.State.Clips.Select(c => c.Text));

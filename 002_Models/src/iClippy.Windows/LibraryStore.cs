@@ -36,7 +36,7 @@ internal sealed class RelayFailure(HttpStatusCode status, string message) : Exce
 internal sealed class LibraryStore
 {
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(60) };
-    internal static string Server => Environment.GetEnvironmentVariable("ICLIPPY_SERVER")?.TrimEnd('/') ?? "https://clipboard-app.example";
+    static string Server => Environment.GetEnvironmentVariable("ICLIPPY_SERVER")?.TrimEnd('/') ?? "https://clipboard-app.example";
     const long FreeQuota = 200L * 1024 * 1024, ProQuota = 5L * 1024 * 1024 * 1024;
     readonly string file;
     string? access; DateTime accessExpires; Task? syncing;
@@ -122,7 +122,7 @@ internal sealed class LibraryStore
         {
             if (used <= Quota) break;
             used -= Size(oldest);
-            Replace(Tombstone(oldest)); Queue(Tombstone(oldest));
+            var tombstone = Tombstone(oldest); Replace(tombstone); Queue(tombstone);
         }
     }
 
@@ -142,7 +142,7 @@ internal sealed class LibraryStore
         Commit(Idle);
     }
 
-    public void Remove(Clip clip, bool remote) => Update(Tombstone(clip) with { Modified = Wire.Now }, remote);
+    public void Remove(Clip clip, bool remote) => Update(Tombstone(clip), remote);
 
     public Clip AddCategory(string name, bool keepForever)
     {
@@ -322,7 +322,10 @@ internal sealed class LibraryStore
         var records = new List<(string Id, long Seq, Clip Clip)>();
         for (long cursor = 0; ;)
         {
-            var page = SyncPage.Decode(await Call("GET", "/api/library?after=" + cursor, token: token), pairing.Key);
+            var json = await Call("GET", "/api/library?after=" + cursor, token: token);
+            (string Id, long Seq, Clip Clip)[] page;
+            try { page = SyncPage.Decode(json, pairing.Key); }
+            catch (CryptographicException) { throw new CryptographicException("This recovery code does not open your account's library. Your library is preserved."); }
             if (page.Length == 0) break;
             records.AddRange(page); cursor = page.Max(e => e.Seq);
         }
@@ -381,6 +384,7 @@ internal sealed class LibraryStore
         }
         catch (Exception error) when (error is RelayFailure or HttpRequestException or CryptographicException or InvalidOperationException)
         {
+            if (error is RelayFailure { Status: HttpStatusCode.Unauthorized }) access = null;
             if (State == state) Commit(error is HttpRequestException ? "Offline · changes are kept on this PC and sync when you're back online." : error.Message);
         }
     }
