@@ -10,12 +10,6 @@ public class TransferTests
     static FileTransferClient Client(LibraryStore store) => new(store, journalDirectory: Library.Folder());
     static async Task<TransferItem> Only(FileTransferClient client) => (await client.List(CancellationToken.None)).Single();
 
-    sealed class CancelAfterFirstChunk(CancellationTokenSource cancel) : IProgress<double>
-    {
-        public List<double> Reports { get; } = [];
-        public void Report(double value) { Reports.Add(value); if (value > 0 && value < 1) cancel.Cancel(); }
-    }
-
     [Fact]
     public async Task UploadListAndDownloadGiveBackTheSameBytes()
     {
@@ -37,7 +31,7 @@ public class TransferTests
         var (first, _, _) = await Relay.Devices();
         string journals = Library.Folder(), path = Write("video.bin", Random(FileTransferClient.ChunkSize * 2 + 10));
         using var cancel = new CancellationTokenSource();
-        var interrupted = new CancelAfterFirstChunk(cancel);
+        var interrupted = new SyncProgress(value => { if (value is > 0 and < 1) cancel.Cancel(); });
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new FileTransferClient(first, journalDirectory: journals).Upload(path, interrupted, cancel.Token));
         Assert.Empty(await Client(first).List(CancellationToken.None));
         var resumed = new List<double>();

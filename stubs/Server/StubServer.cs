@@ -133,6 +133,7 @@ public sealed class StubServer : IDisposable
             }
         }
         var owner = Authorize(authorization);
+        void CheckPassword() { if (owner.Verifier != Hash(Text("verifier"))) throw Fail(401, "The password is not correct. Nothing was deleted."); }
         Purge(owner);
         if (path.StartsWith("/api/transfers")) return Transfers(owner, method, path["/api/transfers".Length..], data);
         switch (method, path)
@@ -162,10 +163,10 @@ public sealed class StubServer : IDisposable
             case ("POST", "/api/checkout"):
                 return new JsonObject { ["url"] = $"{Address}/checkout/{Token()}?term={Uri.EscapeDataString(Text("term"))}" };
             case ("POST", "/api/account/verify"):
-                if (owner.Verifier != Hash(Text("verifier"))) throw Fail(401, "The password is not correct. Nothing was deleted.");
+                CheckPassword();
                 return new JsonObject();
             case ("DELETE", "/api/account"):
-                if (owner.Verifier != Hash(Text("verifier"))) throw Fail(401, "The password is not correct. Nothing was deleted.");
+                CheckPassword();
                 accounts.Remove(owner.Email);
                 foreach (var token in refreshTokens.Where(t => t.Value == owner.Id).Select(t => t.Key).ToArray()) refreshTokens.Remove(token);
                 foreach (var token in accessTokens.Where(t => t.Value.Account == owner.Id).Select(t => t.Key).ToArray()) accessTokens.Remove(token);

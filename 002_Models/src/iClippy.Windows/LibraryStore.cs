@@ -320,21 +320,23 @@ internal sealed class LibraryStore
         if (State.UserId is null) throw new InvalidOperationException("Sign in to your account before connecting its library.");
         var token = await Access(false);
         var records = new List<(string Id, long Seq, Clip Clip)>();
-        for (long cursor = 0; ;)
+        long cursor = 0;
+        try
         {
-            var json = await Call("GET", "/api/library?after=" + cursor, token: token);
-            (string Id, long Seq, Clip Clip)[] page;
-            try { page = SyncPage.Decode(json, pairing.Key); }
-            catch (CryptographicException) { throw new CryptographicException("This recovery code does not open your account's library. Your library is preserved."); }
-            if (page.Length == 0) break;
-            records.AddRange(page); cursor = page.Max(e => e.Seq);
+            for (var page = await Page(token, pairing.Key, cursor); page.Length > 0; page = await Page(token, pairing.Key, cursor))
+            { records.AddRange(page); cursor = page.Max(e => e.Seq); }
         }
+        catch (CryptographicException) { throw new CryptographicException("This recovery code does not open your account's library. Your library is preserved."); }
         State.Pairing = pairing; State.Pending.Clear(); State.PreservedConflicts.Clear(); State.Revisions.Clear();
         State.Clips = records.Select(r => r.Clip).ToList();
         foreach (var record in records) State.Revisions[record.Id] = record.Seq;
-        State.Cursor = records.Count == 0 ? 0 : records.Max(r => r.Seq);
+        State.Cursor = cursor;
         Commit("Connected. This PC now shows your account's library.");
     }
+
+    /// <summary>The account's sealed records after a cursor, opened with a library key.</summary>
+    static async Task<(string Id, long Seq, Clip Clip)[]> Page(string token, string key, long after) =>
+        SyncPage.Decode(await Call("GET", "/api/library?after=" + after, token: token), key);
 
     /// <summary>Pushes the pending changes, keeps the refused ones as preserved conflicts, then pulls and merges what other devices sent.</summary>
     public Task Sync()
@@ -367,7 +369,7 @@ internal sealed class LibraryStore
             }
             while (State == state)
             {
-                var page = SyncPage.Decode(await Call("GET", "/api/library?after=" + state.Cursor, token: token), pairing.Key);
+                var page = await Page(token, pairing.Key, state.Cursor);
                 if (page.Length == 0) break;
                 foreach (var (id, seq, clip) in page)
                 {
