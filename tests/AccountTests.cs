@@ -143,7 +143,9 @@ public class AccountTests
         await client.Upload(file, new Progress<double>(), CancellationToken.None);
         await Assert.ThrowsAsync<RelayFailure>(() => first.DeleteAccount("not my password"));
         Assert.Single(await client.List(CancellationToken.None));
-        Assert.Contains("deleted", await first.DeleteAccount(Relay.Password));
+        var deleted = await first.DeleteAccount(Relay.Password);
+        Assert.Contains("deleted", deleted);
+        Assert.Equal(deleted, first.Status);
         Assert.Null(first.State.Email);
         await Assert.ThrowsAsync<InvalidOperationException>(() => new FileTransferClient(second).List(CancellationToken.None));
         Assert.Null(second.State.RefreshToken);

@@ -249,11 +249,11 @@ internal sealed class LibraryStore
     }
 
     /// <summary>Forgets the account on this PC: its library stays in the account, not here.</summary>
-    public void SignOut()
+    public void SignOut(string status = "Signed out. Your library stays in your account.")
     {
         State = new LibraryState { DeviceID = State.DeviceID, Preferences = State.Preferences };
         access = null; Notice = null;
-        Commit("Signed out. Your library stays in your account.");
+        Commit(status);
     }
 
     async Task<string> Access(bool refresh)
@@ -310,8 +310,9 @@ internal sealed class LibraryStore
         await Call("POST", "/api/account/verify", new { verifier }, token);
         await FileTransferClient.RevokeAll(token);
         await Call("DELETE", "/api/account", new { verifier }, token);
-        SignOut();
-        return "Your account and encrypted library were deleted from the server. iClippy on this PC is signed out.";
+        const string deleted = "Your account and encrypted library were deleted from the server. iClippy on this PC is signed out.";
+        SignOut(deleted);
+        return deleted;
     }
 
     /// <summary>Opens this account's library with the key of a recovery code, read again from the start. A key that does not open its records is refused, and this PC's library is kept.</summary>
