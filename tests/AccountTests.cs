@@ -21,7 +21,10 @@ public class AccountTests
         await second.Sync();
         Assert.Equal((email, first.State.UserId, first.State.Pairing), (second.State.Email, second.State.UserId, second.State.Pairing));
         Assert.Equal("captured before signing in", second.State.Clips.Single().Text);
+        first.Capture("arrives while signing out", null); await first.Sync();
+        var pulling = second.Sync();
         second.SignOut();
+        await pulling;
         Assert.Equal((null, null, null, 0), (second.State.Email, second.State.RefreshToken, second.State.Pairing, second.State.Clips.Count));
     }
 
@@ -121,6 +124,7 @@ public class AccountTests
     public async Task PushPastTheQuotaIsRefusedAndKeptForLater()
     {
         var (first, _, _) = await Relay.Devices();
+        await first.ReadPlan("");
         Relay.Server.FreeQuota = 4000;
         try
         {
@@ -130,6 +134,9 @@ public class AccountTests
             Assert.Single(first.State.Pending);
             var plan = await first.ReadPlan("");
             Assert.False(plan.GetProperty("storageAtLimit").GetBoolean());
+            await first.ReadPlan("");
+            first.Capture("captured after the plan was read again", null);
+            Assert.Equal(2, first.State.Clips.Count(c => !c.Deleted));
         }
         finally { Relay.Server.FreeQuota = 200L * 1024 * 1024; }
     }

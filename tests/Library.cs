@@ -37,3 +37,47 @@ static class Relay
         return (first, second, email);
     }
 }
+
+/// <summary>The app's windows on one thread of their own, as in the app, their messages pumped as its message loop does.</summary>
+static class Ui
+{
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> work = [];
+    static Ui()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var test in work.GetConsumingEnumerable()) test();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA); thread.Start();
+    }
+
+    public static void On(Action test)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        work.Add(() => { try { test(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
+        done.Wait();
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    public static void Pump(Func<bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < until; Thread.Sleep(20)) Application.DoEvents();
+        Assert.True(done());
+    }
+
+    /// <summary>Raises a window's own event handler, as Windows does with its message.</summary>
+    public static void Raise(Control window, string method, EventArgs e) =>
+        typeof(Form).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(window, [e]);
+
+    /// <summary>A tray window whose library is in its own folder, with these items in it.</summary>
+    public static TrayWindow Tray(params string[] history)
+    {
+        string data = Library.Folder();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        var library = new LibraryStore(Path.Combine(data, "iClippy"));
+        for (int i = 0; i < history.Length; i++) { library.Capture(history[i], null); library.Update(library.Live(history[i]) with { Created = i + 1 }, false); }
+        return new TrayWindow();
+    }
+}

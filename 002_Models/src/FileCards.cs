@@ -95,6 +95,7 @@ internal sealed class FileCardControl : Panel
             menu.Items.Add("Delete", null, (_, _) => { if (MessageBox.Show(
                 "Delete this transfer and revoke its link? Your original file is kept.", "iClippy",
                 MessageBoxButtons.YesNo) == DialogResult.Yes) model.Delete(card); });
+            menu.Closed += (_, _) => menu.BeginInvoke(menu.Dispose);
             menu.Show(Cursor.Position);
         }, 40);
         actions.Controls.Add(more);

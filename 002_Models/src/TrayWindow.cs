@@ -92,7 +92,7 @@ sealed class TrayWindow : Form
             PositionTray(); RegisterShortcut(); Native.AddClipboardFormatListener(Handle);
             ApplyGlass(); syncTimer.Start(); await store.Sync(); await fileCards.Refresh();
         };
-        FormClosing += (_, e) => { if (!quitting) { e.Cancel = true; HideTray(); } };
+        FormClosing += (_, e) => { if (!quitting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; HideTray(); } };
         Deactivate += (_, _) => { if (!authenticating) LockVault(); };
         KeyDown += OnKey;
         ContextMenuStrip menu = new();
@@ -213,6 +213,7 @@ sealed class TrayWindow : Form
         menu.Items.Add(store.State.Preferences.Paused ? "Resume capture & sync" : "Pause capture & sync", null,
             (_, _) => { store.State.Preferences.Paused = !store.State.Preferences.Paused; store.Save(); status.Text = store.State.Preferences.Paused ? "Capture & sync paused" : store.Status; });
         menu.Items.Add("Quit iClippy", null, (_, _) => { quitting = true; Close(); });
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         menu.Show(Cursor.Position);
     }
 
@@ -248,8 +249,8 @@ sealed class TrayWindow : Form
     {
         LockVault();
         // Open the clipboard lens directly on the to:me reserved filter.
-        bucket = "clipboard"; filterKind = "File"; filterDays = 0;
-        renderLimit = 120; search.Text = "to:me"; RenderCards();
+        bucket = "clipboard"; search.Visible = true;
+        search.Text = "to:me"; ApplyFilters("File", 0);
     }
     void ShowFiles()
     {
@@ -303,7 +304,7 @@ sealed class TrayWindow : Form
         unlocked = false;
         lockTimer.Stop();
         if (IsHandleCreated) Native.SetWindowDisplayAffinity(Handle, 0);
-        if (bucket == "vault" && !authenticating) RenderCards();
+        if (!authenticating) RenderCards();
     }
     async void RenderCards(bool debounce = false)
     {
@@ -683,7 +684,7 @@ sealed class TrayWindow : Form
         BuildHeader(); RenderCards();
     }
 
-    void ScanHistoryForCredentials()
+    async void ScanHistoryForCredentials()
     {
         var findings = store.ScanHistoryForCredentials();
         if (findings.Count == 0)
@@ -698,8 +699,15 @@ sealed class TrayWindow : Form
         }
         if (!unlocked)
         {
-            MessageBox.Show("Unlock your Vault first, then run the scan again.", "iClippy", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            return;
+            // The Vault locks when the tray loses focus, as it does when this is picked from the icon's menu: verify here.
+            bool verified;
+            try { verified = await Windows.Security.Credentials.UI.UserConsentVerifierInterop.RequestVerificationForWindowAsync(Handle, "Move credentials to your iClippy Vault") == Windows.Security.Credentials.UI.UserConsentVerificationResult.Verified; }
+            catch { verified = false; }
+            if (!verified)
+            {
+                MessageBox.Show("Vault stayed locked. Set up Windows Hello PIN or biometrics in Windows Settings.", "iClippy", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
         }
         string preview = string.Join("\n", findings.Take(12).Select(f => $"· {f.Reason} — {f.Source}, {DateTimeOffset.FromUnixTimeSeconds((long)f.Created).LocalDateTime:d MMM yyyy}"));
         if (findings.Count > 12) preview += $"\n· and {findings.Count - 12} more";

@@ -22,6 +22,7 @@ internal sealed class FileTransfersWindow : Form
     private readonly FlowLayoutPanel toolbar;
     private readonly TextBox link;
     private readonly LibraryStore store;
+    private readonly Font bold;
     public FileTransfersWindow(LibraryStore store)
     {
         Text = "iClippy Files";
@@ -29,11 +30,12 @@ internal sealed class FileTransfersWindow : Form
         MinimumSize = new Size(650, 400);
         StartPosition = FormStartPosition.CenterScreen;
         Font = new System.Drawing.Font("Segoe UI", 10);
+        bold = new Font(Font, FontStyle.Bold);
         BackColor = Color.FromArgb(32, 33, 39);
         ForeColor = Color.White;
         this.store = store;
         string? owner = store.State.UserId;
-        void OnStoreChanged() { if (store.State.UserId != owner && !IsDisposed) { operation?.Cancel(); link.Clear(); list.Controls.Clear(); Close(); } }
+        void OnStoreChanged() { if (store.State.UserId != owner && !IsDisposed) { operation?.Cancel(); link.Clear(); ClearList(); Close(); } }
         store.Changed += OnStoreChanged;
         FormClosed += (_, _) => store.Changed -= OnStoreChanged;
         list = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(12) };
@@ -44,6 +46,7 @@ internal sealed class FileTransfersWindow : Form
         Controls.Add(list); Controls.Add(link); Controls.Add(progress); Controls.Add(status); Controls.Add(toolbar);
         void InboxOnly()
         {
+            if (busy) return;
             inboxOnly = !inboxOnly;
             Run(async ct => await Reload(ct));
         }
@@ -65,7 +68,7 @@ internal sealed class FileTransfersWindow : Form
         FormClosing += (_, _) => { operation?.Cancel(); link.Clear(); };
         inboxTimer.Tick += (_, _) => { if (!busy) Run(async ct => await Reload(ct)); };
         inboxTimer.Start();
-        FormClosed += (_, _) => inboxTimer.Dispose();
+        FormClosed += (_, _) => { inboxTimer.Dispose(); bold.Dispose(); };
         Shown += (_, _) => { try { client = new(store); Run(async token => await Reload(token)); } catch (Exception error) { status.Text = error.Message; } };
     }
 
@@ -80,6 +83,7 @@ internal sealed class FileTransfersWindow : Form
         catch (Exception error) { if (!IsDisposed) status.Text = error.Message; }
         finally { busy = false; operation.Dispose(); operation = null; }
     }
+    private void ClearList() { foreach (Control row in list.Controls.Cast<Control>().ToArray()) row.Dispose(); }
     private IProgress<double> Progress() => new Progress<double>(value => { if (!IsDisposed) progress.Value = Math.Clamp((int)(value * 1000), 0, 1000); });
     private void Pick()
     {
@@ -98,11 +102,11 @@ internal sealed class FileTransfersWindow : Form
     {
         var items = await client!.List(token);
         if (IsDisposed) return;
-        list.Controls.Clear();
+        ClearList();
         foreach (var item in items.Where(item => !inboxOnly || item.IncomingFrom is not null))
         {
             var row = new FlowLayoutPanel { Width = 690, Height = 190, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(10), BackColor = Color.FromArgb(46, 46, 55), Margin = new Padding(0, 0, 0, 12) };
-            row.Controls.Add(new Label { Text = item.Name, Width = 655, Height = 28, AutoEllipsis = true, Font = new Font(Font, FontStyle.Bold) });
+            row.Controls.Add(new Label { Text = item.Name, Width = 655, Height = 28, AutoEllipsis = true, Font = bold });
             row.Controls.Add(new Label { Text = item.RetentionSummary + " · " + item.LinkSummary, Width = 655, Height = 24 });
             row.Controls.Add(new Label { Text = item.DeliverySummary + " · " + item.SearchSummary, Width = 655, Height = 30 });
             row.Height = 235;
@@ -149,6 +153,6 @@ internal sealed class FileTransfersWindow : Form
             }, 75));
             list.Controls.Add(row);
         }
-        status.Text = items.Count == 0 ? "No files yet. Upload one or drop a file here. Keep this window open while transferring." : $"{items.Count} files. Links expire after seven days. Delete transfers here before deleting your account.";
+        status.Text = items.Count == 0 ? "No files yet. Upload one or drop a file here. Keep this window open while transferring." : $"{list.Controls.Count} files. Links expire after seven days. Delete transfers here before deleting your account.";
     }
 }

@@ -293,7 +293,7 @@ internal sealed class LibraryStore
     {
         var plan = await Call("GET", "/api/plan", token: await Verified(verification));
         long quota = plan.GetProperty("quotaBytes").GetInt64();
-        State.QuotaReduced = State.PlanQuotaBytes > quota;
+        State.QuotaReduced = State.PlanQuotaBytes > quota || State.QuotaReduced && State.PlanQuotaBytes == quota;
         State.PlanQuotaBytes = quota; State.PlanUsedBytes = plan.GetProperty("usedBytes").GetInt64();
         Commit(State.QuotaReduced ? "Your plan's storage was reduced. Nothing was removed; remove large items to keep syncing." : Idle);
         return plan;
@@ -371,7 +371,7 @@ internal sealed class LibraryStore
             while (State == state)
             {
                 var page = await Page(token, pairing.Key, state.Cursor);
-                if (page.Length == 0) break;
+                if (page.Length == 0 || State != state) break;
                 foreach (var (id, seq, clip) in page)
                 {
                     if (seq > state.Revisions.GetValueOrDefault(id))

@@ -53,7 +53,8 @@ internal sealed class ExpandedPreview : Form
     {
         if (IsDisposed) return;
         status.Text = note + (text.Length > 262_144 ? " · first 262,144 characters" : "");
-        content.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both, WordWrap = true, Text = text[..Math.Min(text.Length, 262_144)], Font = new Font("Consolas", 11) });
+        var font = new Font("Consolas", 11); FormClosed += (_, _) => font.Dispose();
+        content.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both, WordWrap = true, Text = text[..Math.Min(text.Length, 262_144)], Font = font });
     }
     async Task ImageEncoded(string encoded)
     {
@@ -106,6 +107,9 @@ internal sealed class ExpandedPreview : Form
                         if (mciSendString("open \"" + path + "\" alias " + audio, null, 0, 0) != 0) { status.Text = "Audio format unsupported by this Windows installation"; return; }
                         opened = true;
                     }
+                    var mode = new System.Text.StringBuilder(32);
+                    mciSendString("status " + audio + " mode", mode, mode.Capacity, 0);
+                    if (playing && mode.ToString() == "stopped") { playing = false; mciSendString("seek " + audio + " to start", null, 0, 0); }
                     mciSendString((playing ? "pause " : "play ") + audio, null, 0, 0); playing = !playing; play.Text = playing ? "Pause" : "Play";
                 };
                 status.Text = "Audio preview · tap Play";

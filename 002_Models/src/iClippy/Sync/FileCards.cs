@@ -180,7 +180,7 @@ sealed class FileCards(LibraryStore store) {
     var item=card.Transfer!;
     await active.SetKept(item,!item.IsKept,ct);
     var updated=(await active.List(ct)).Find(x=>x.Record.Id==item.Record.Id);
-    if(updated is not null)Edit(card.Id,c=>c with{Transfer=updated,Status=updated.LinkSummary});
+    if(updated is not null)Edit(card.Id,c=>c with{Transfer=updated,Status=updated.RetentionSummary});
   });
   public Task Revoke(FileCard card)=>Run(card,async(active,ct)=>{await active.Revoke(card.Transfer!,ct);Edit(card.Id,c=>c with{Status="Sharing link revoked"});});
   public async Task Delete(FileCard card){
