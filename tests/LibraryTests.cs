@@ -141,7 +141,7 @@ public class LibraryTests
     {
         string root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "iClippy.sln"))) root = Path.GetDirectoryName(root)!;
-        var setup = Assembly.LoadFile(Directory.GetFiles(Path.Combine(root, "001_iClippySetup", "bin"), "iClippySetup.exe", SearchOption.AllDirectories).First());
+        var setup = Assembly.LoadFile(Directory.GetFiles(Path.Combine(root, "src", "iClippy.Setup", "bin"), "iClippySetup.exe", SearchOption.AllDirectories).First());
         using var archive = new ZipArchive(setup.GetManifestResourceStream("iClippy.Payload.zip")!);
         Assert.Contains(archive.Entries, e => e.FullName == "iClippy.exe");
         Assert.Contains(archive.Entries, e => e.FullName == "iClippy.exe.config");
