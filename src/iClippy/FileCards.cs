@@ -75,7 +75,7 @@ sealed class FileCards(LibraryStore store) {
         return info.Length;},cancel.Token);
       if(current!=generation)return;
       Edit(id,c=>c with{Size=size});
-      if(size<1||size>104857600)throw new IOException($"File is {size/1048576d:F1} MB. Transfers support up to 100 MB per file.");
+      if(size<1||size>FileTransferClient.MaxSize)throw new IOException($"File is {size/1048576d:F1} MB. Transfers support up to 100 MB per file.");
       var active=client??throw new InvalidOperationException("Sign in through Settings to send this file.");
       var uploaded=card.UploadedId;
       if(uploaded is null){

@@ -256,7 +256,7 @@ sealed class SettingsWindow : Form
             e.SuppressKeyPress = true;
             if (e.KeyCode is Keys.ControlKey or Keys.ShiftKey or Keys.Menu)
                 return;
-            var modifier = (e.Control ? 2u : 0) | (e.Shift ? 4u : 0) | (e.Alt ? 1u : 0);
+            var modifier = (e.Control ? ClipboardManager.MOD_CONTROL : 0) | (e.Shift ? ClipboardManager.MOD_SHIFT : 0) | (e.Alt ? ClipboardManager.MOD_ALT : 0);
             if (modifier == 0)
             {
                 hotkey.Text = "Include Ctrl, Shift or Alt";
@@ -279,7 +279,7 @@ sealed class SettingsWindow : Form
     string ShortcutText()
     {
         var p = store.State.Preferences;
-        return $"{((p.Modifiers & 2) > 0 ? "Ctrl + " : "")}{((p.Modifiers & 4) > 0 ? "Shift + " : "")}{((p.Modifiers & 1) > 0 ? "Alt + " : "")}{(Keys)p.Hotkey}";
+        return $"{((p.Modifiers & ClipboardManager.MOD_CONTROL) > 0 ? "Ctrl + " : "")}{((p.Modifiers & ClipboardManager.MOD_SHIFT) > 0 ? "Shift + " : "")}{((p.Modifiers & ClipboardManager.MOD_ALT) > 0 ? "Alt + " : "")}{(Keys)p.Hotkey}";
     }
 
     void ConfirmDeleteAccount()
