@@ -43,8 +43,8 @@ internal sealed class ExpandedPreview : Form
         window.status.Text = details;
         window.FormClosed += (_, _) =>
         {
-            var up = Path.Combine(Path.GetTempPath(), "iClippy-preview") + Path.DirectorySeparatorChar;
-            if (Path.GetFullPath(path).StartsWith(up, StringComparison.OrdinalIgnoreCase)) try { Directory.Delete(Path.GetDirectoryName(path)!, true); } catch { }
+            var previews = Path.Combine(Path.GetTempPath(), "iClippy-preview") + Path.DirectorySeparatorChar;
+            if (Path.GetFullPath(path).StartsWith(previews, StringComparison.OrdinalIgnoreCase)) try { Directory.Delete(Path.GetDirectoryName(path)!, true); } catch { }
         };
         window.Show();
         _ = window.LoadFile(path, name);

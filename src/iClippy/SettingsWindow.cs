@@ -46,7 +46,7 @@ sealed class SettingsWindow : Form
             var signin = TrayWindow.Button("Sign in", () => { }, 125);
             signin.BackColor = System.Drawing.Color.FromArgb(100, 89, 219);
             var signup = TrayWindow.Button("Create account", () => { }, 155);
-            async void run(object? _, EventArgs __, bool create)
+            async void Authenticate(object? _, EventArgs __, bool create)
             {
                 signin.Enabled = signup.Enabled = false;
                 message.Text = "Connecting securely…";
@@ -71,8 +71,8 @@ sealed class SettingsWindow : Form
                     signin.Enabled = signup.Enabled = store.State.Email is null;
                 }
             }
-            signin.Click += (sender, e) => run(sender, e, false);
-            signup.Click += (sender, e) => run(sender, e, true);
+            signin.Click += (sender, e) => Authenticate(sender, e, false);
+            signup.Click += (sender, e) => Authenticate(sender, e, true);
             actions.Controls.Add(signin);
             actions.Controls.Add(signup);
             account.Controls.Add(actions);

@@ -15,7 +15,7 @@ sealed class TrayWindow : Form
     int filterDays = 0;
     readonly NotifyIcon icon = new() { Text = "iClippy", Visible = true };
     readonly System.Windows.Forms.Timer syncTimer = new() { Interval = 15_000 }, lockTimer = new() { Interval = 5 * 60_000 };
-    sealed class SearchState { public PreparedSearchIndex Index = new(); public Dictionary<string, (Clip, Clip)> Vault = new(); }
+    sealed class SearchState { public PreparedSearchIndex Index = new(); public Dictionary<string, (Clip Locked, Clip Unlocked)> Vault = new(); }
     SearchState searchState = new();
     readonly SemaphoreSlim searchGate = new(1, 1);
     CancellationTokenSource? searchCancel;
@@ -372,7 +372,7 @@ sealed class TrayWindow : Form
                     if (inVault)
                     {
                         vaultIds.Add(item.Id);
-                        if (state.Vault.TryGetValue(item.Id, out var cached) && cached.Item1 == item) displayed = cached.Item2;
+                        if (state.Vault.TryGetValue(item.Id, out var cached) && cached.Locked == item) displayed = cached.Unlocked;
                         else { displayed = Wire.Unlock(item, key); state.Vault[item.Id] = (item, displayed); }
                     }
                     string document = "clip:" + displayed.Id; clips[document] = displayed;
@@ -452,9 +452,9 @@ sealed class TrayWindow : Form
         }
         renderedFiles.Clear(); foreach (FileCard file in files) renderedFiles[file.Id] = file;
         var existing = cards.Controls.Cast<Control>()
-            .Select(c => (Control: c, DateTime: c is ClipCard card ? card.Clip.Created
+            .Select(c => (Control: c, Created: c is ClipCard card ? card.Clip.Created
                 : c is FileCardControl file ? files.First(x => x.Id == file.Id).Created : 0))
-            .OrderByDescending(x => x.DateTime).ToArray();
+            .OrderByDescending(x => x.Created).ToArray();
         for (int index = 0; index < existing.Length; index++) cards.Controls.SetChildIndex(existing[index].Control, index);
         if (visible.Count == 0 && files.Length == 0)
             cards.Controls.Add(new Label
