@@ -18,7 +18,7 @@ sealed class FileCards(LibraryStore store) {
   FileTransferClient? client;
   long version;
   int generation;
-  bool refreshing=false,ready;
+  bool refreshing,ready;
   public void AccountChanged(){
     if(owner!=(store.State.UserId??"local")+":"+store.State.Pairing?.Key)_=Refresh();
   }
@@ -46,7 +46,7 @@ sealed class FileCards(LibraryStore store) {
         if(cached?.Owner==context)Items=[.. cached.Cards.Select(c=>c.Busy?c with{Busy=false,Status="Paused. Retry resumes uploaded chunks."}:c)];
         ready=true;Changed?.Invoke();
       }catch{
-        if(current==generation){ready=false;Items=[new(Guid.NewGuid().ToString(),"Saved file cards",null,0,Wire.Now,null,"Could not open saved file cards. Original cache preserved.",0)];Changed?.Invoke();}
+        if(current==generation){ready=false;Items=[new(Guid.NewGuid().ToString(),"Saved file cards",null,0,Wire.Now,null,"Could not open saved file cards. Original cache preserved.")];Changed?.Invoke();}
       }
     }finally{configureGate.Release();}
   }
@@ -185,7 +185,7 @@ sealed class FileCards(LibraryStore store) {
   public Task Revoke(FileCard card)=>Run(card,async(active,ct)=>{await active.Revoke(card.Transfer!,ct);Edit(card.Id,c=>c with{Status="Sharing link revoked"});});
   public async Task Delete(FileCard card){
     if(card.Transfer is null&&card.UploadedId is null&&card.PendingUploadId is null){Cancel(card.Id);Items.RemoveAll(x=>x.Id==card.Id);Changed?.Invoke();await Save();return;}
-    await Run(card,async(active,ct)=>{await active.Delete(card.Transfer??new(new(card.UploadedId??card.PendingUploadId,card.Size,1,"","",0,0,0,null,null),card.Name,"",null,null,null,null,null,null,null),ct);Items.RemoveAll(x=>x.Id==card.Id);});
+    await Run(card,async(active,ct)=>{await active.Delete(card.Transfer??new(new(card.UploadedId??card.PendingUploadId,card.Size,1,"","",0,0,0),card.Name,""),ct);Items.RemoveAll(x=>x.Id==card.Id);});
   }
   async Task Run(FileCard card,Func<FileTransferClient,CancellationToken,Task> work){
     if(operations.ContainsKey(card.Id))return;

@@ -296,8 +296,7 @@ internal sealed class FileTransferClient
             }
         }
 
-        var statusData = await Request("/" + journal.Id + "/upload-status", cancel: cancel);
-        using var status = JsonDocument.Parse(statusData);
+        using var status = JsonDocument.Parse(await Request("/" + journal.Id + "/upload-status", cancel: cancel));
         if (status.RootElement.GetProperty("ready").GetBoolean())
         {
             progress.Report(1);

@@ -105,11 +105,10 @@ internal sealed class FileTransfersWindow : Form
         ClearList();
         foreach (var item in items.Where(item => !inboxOnly || item.IncomingFrom is not null))
         {
-            var row = new FlowLayoutPanel { Width = 690, Height = 190, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(10), BackColor = Color.FromArgb(46, 46, 55), Margin = new Padding(0, 0, 0, 12) };
+            var row = new FlowLayoutPanel { Width = 690, Height = 235, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(10), BackColor = Color.FromArgb(46, 46, 55), Margin = new Padding(0, 0, 0, 12) };
             row.Controls.Add(new Label { Text = item.Name, Width = 655, Height = 28, AutoEllipsis = true, Font = bold });
             row.Controls.Add(new Label { Text = item.RetentionSummary + " · " + item.LinkSummary, Width = 655, Height = 24 });
             row.Controls.Add(new Label { Text = item.DeliverySummary + " · " + item.SearchSummary, Width = 655, Height = 30 });
-            row.Height = 235;
             row.Controls.Add(TrayWindow.Button(item.RetentionAction, () =>
             {
                 if (busy || MessageBox.Show(this, item.IsKept ? "Expires in seven days. Link expiry is unchanged." : $"Kept until you delete it. Uses {item.StorageLabel} of account storage. Links still expire within seven days.", "iClippy", MessageBoxButtons.OKCancel) != DialogResult.OK) return;

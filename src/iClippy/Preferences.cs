@@ -3,8 +3,6 @@ using Microsoft.Win32;
 
 namespace IClippy;
 
-// ---- Preferences ----------------------------------------------------------
-
 internal record Preferences
 {
     public bool Paused { get; set; }
@@ -13,6 +11,6 @@ internal record Preferences
     public bool CredentialDetection { get; set; } = true;
     public bool DirectPaste { get; set; }
     public bool LaunchAtLogin { get; set; }
-    public uint Hotkey { get; set; } = (uint)'V';
+    public uint Hotkey { get; set; } = 'V';
     public uint Modifiers { get; set; } = ClipboardManager.MOD_CONTROL | ClipboardManager.MOD_SHIFT;
 }

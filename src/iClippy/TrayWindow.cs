@@ -442,8 +442,7 @@ sealed class TrayWindow : Form
                 cards.Controls.Add(card);
             }
             if (card.Selected != (clip.Id == selected)) { card.Selected = clip.Id == selected; card.Invalidate(); }
-            int desiredIndex = clipIndex;
-            if (cards.Controls.GetChildIndex(card) != desiredIndex) cards.Controls.SetChildIndex(card, desiredIndex);
+            if (cards.Controls.GetChildIndex(card) != clipIndex) cards.Controls.SetChildIndex(card, clipIndex);
         }
         foreach (FileCard file in files)
         {
@@ -636,8 +635,8 @@ sealed class TrayWindow : Form
                 {
                     try
                     {
-                        string encoded; using MemoryStream png = new(); snapshot.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-                        encoded = Convert.ToBase64String(png.ToArray());
+                        using MemoryStream png = new(); snapshot.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                        string encoded = Convert.ToBase64String(png.ToArray());
                         if (IsDisposed) return;
                         BeginInvoke(() =>
                         {

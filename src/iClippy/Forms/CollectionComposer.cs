@@ -55,7 +55,7 @@ internal sealed class CollectionComposer : Form
         var items = choices.CheckedItems.Cast<CollectionEntry>().ToArray();
         var live = store.State.Clips.Where(c => !c.Deleted && !c.IsVault).Select(c => c.Id).ToHashSet();
         if (items.Any(item => sourceClips.TryGetValue(item, out var id) && !live.Contains(id))) { status.Text = "A selected item is now protected or unavailable. Reopen the collection review."; return; }
-        int n = items.Length; if (n is < 1 or > 50) { status.Text = "Select 1–50 items"; return; }
+        if (items.Length is < 1 or > 50) { status.Text = "Select 1–50 items"; return; }
         busy = true; create.Enabled = false;
         try
         {

@@ -42,7 +42,7 @@ internal static class CredentialDetector
         if (!AssignmentKey.IsMatch(line)) return false;
         var delimiter = line.IndexOfAny(['=', ':']); if (delimiter < 0) return false;
         var value = line[(delimiter + 1)..].Trim(' ', '\t').Trim('"', '\'', '`', ',', ';');
-        int length = value.Length; if (length < 8 || length > 4096 || value.Any(char.IsWhiteSpace)) return false;
+        if (value.Length < 8 || value.Length > 4096 || value.Any(char.IsWhiteSpace)) return false;
         return !IsPlaceholder(value);
     }
     private static bool IsPlaceholder(string value)
@@ -55,7 +55,7 @@ internal static class CredentialDetector
     }
     public static bool IsHighEntropySecret(string token)
     {
-        int length = token.Length; if (length is < 32 or > 512) return false;
+        if (token.Length is < 32 or > 512) return false;
         if (token.Any(char.IsWhiteSpace)) return false;                                                       // Prose contains spaces.
         if (token.Contains("://") || token.Contains('@') || token.Contains('/') || token.Contains('\\')) return false; // URLs, addresses, and paths are not credentials.
         if (Hex.IsMatch(token) || UuidShape.IsMatch(token) || Numeric.IsMatch(token) || Words.IsMatch(token)) return false; // Hex, UUID and numeric IDs and plain words must not match.
